@@ -185,7 +185,7 @@ namespace WinTweak {
 
         /// <summary>원래 값을 적어 둔 파일. 여러 네트워크를 쓰므로 네트워크마다 한 줄씩.
         /// '사용하기'는 아직 적지 않은 네트워크만 보탭니다.</summary>
-        public static string OriginalFile = "dns_original.txt";
+        public static string OriginalFile { get { return System.IO.Path.Combine(AppInfo.DataDir, "dns_original.txt"); } }
 
         /// <summary>지금 쓰이는 네트워크 = 인터넷 게이트웨이가 붙어 있는 것(가상 어댑터 제외). 목록은 5초간 기억해 둡니다.</summary>
         static List<Adapter> cache;
@@ -259,8 +259,7 @@ namespace WinTweak {
             return d;
         }
         static void SaveOriginals(Dictionary<string, string[]> d) {
-            // The whole file is rewritten as UTF-8 without a BOM. The relative name resolves
-            // against the current directory.
+            // The whole file is rewritten as UTF-8 without a BOM.
             System.IO.File.WriteAllLines(OriginalFile, d.Select(x => x.Key + "\t" + string.Join(",", x.Value)),
                 new System.Text.UTF8Encoding(false));
         }
