@@ -181,7 +181,7 @@ namespace WinTweak
                     f.ShowDialog(this);
             };
             tip.SetToolTip(btnClean, "임시 파일·브라우저 캐시·휴지통 등을 지워 공간을 비웁니다 (지운 파일은 되돌릴 수 없음)");
-            btnHelp = Btn("사용법", 72); btnHelp.Click += (s, e) => Ui.OpenUrl("https://maker.example/apps/wintweak/#howto");
+            btnHelp = Btn("사용법", 72); btnHelp.Click += (s, e) => Ui.OpenUrl(AppInfo.HowtoUrl);
             tip.SetToolTip(btnHelp, "홈페이지에서 사용법을 봅니다");
             btnReport = Ui.OutlineButton("오류 신고", 88); btnReport.Click += (s, e) => OpenReport();
             tip.SetToolTip(btnReport, "문제가 있으면 알려 주세요 (파일 첨부 가능)");
@@ -359,7 +359,9 @@ namespace WinTweak
             var g = new GroupBox { Text = title, Dock = DockStyle.Fill, AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10, 4, 10, 4),
                 Margin = new Padding(0, 0, 0, 8) };
-            var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true,
+            // Placed at the box's inner corner rather than docked: Mono sizes an auto-sized box from a
+            // filling child, so a docked panel made the boxes grow without end there.
+            var flow = new FlowLayoutPanel { Location = g.DisplayRectangle.Location, AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false };
             g.Controls.Add(flow);
             return g;
