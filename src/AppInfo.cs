@@ -10,6 +10,7 @@ namespace WinTweak {
         public const bool Store = false;
         public const string HomeUrl = "https://home.example";
         public const string VersionUrl = "https://home.example/wintweak/version.json";
+        public const string ReportPostUrl = "https://home.example/wintweak/report";
         public const string PageUrl = "https://home.example/apps/wintweak/";
         public const string HowtoUrl = "https://home.example/apps/wintweak/#howto";
         public const string QnaUrl = "https://home.example/qna/?cat=wintweak";
@@ -18,6 +19,10 @@ namespace WinTweak {
         /// A non-null IZ_UPDATE_URL replaces the built-in version URL, even when it is empty.
         /// </summary>
         public static string UpdateUrl { get { return Environment.GetEnvironmentVariable("IZ_UPDATE_URL") ?? VersionUrl; } }
+        /// <summary>
+        /// A non-null IZ_REPORT_URL replaces the built-in report URL, even when it is empty.
+        /// </summary>
+        public static string ReportUrl { get { return Environment.GetEnvironmentVariable("IZ_REPORT_URL") ?? ReportPostUrl; } }
         public static string ExePath { get { return Assembly.GetExecutingAssembly().Location; } }
         public static Icon AppIcon {
             get { using (Stream st = Assembly.GetExecutingAssembly().GetManifestResourceStream("WinTweak.app.ico")) return new Icon(st); }
