@@ -9,10 +9,10 @@ using System.Windows.Forms;
 namespace WinTweak {
     /// <summary>PC 청소 창. 열면 항목마다 크기를 재고, [청소]를 누르면 체크한 항목만 지웁니다.</summary>
     class CleanForm : SmallForm {
-        // 항목 한 줄: 체크, 찾은 크기, 마지막으로 잰 값
+        // 항목 한 줄: 체크, 찾은 크기. Ready = 이번 재기가 끝나 It.Bytes·It.Count를 믿을 수 있음
         class Line {
             public CleanItem It; public CheckBox Box; public Label Size;
-            public bool Ready, CleanFailed; public long Bytes; public int Count;
+            public bool Ready, CleanFailed;
         }
         readonly List<Line> lines = new List<Line>();
         readonly Label total, browsers, status;
@@ -104,8 +104,8 @@ namespace WinTweak {
                 catch (OperationCanceledException) { return; }
                 catch { if (IsDisposed) return; SetSize(l, "읽지 못함", AppInfo.Bad); continue; }
                 if (IsDisposed) return;
-                l.Ready = true; l.Bytes = l.It.Bytes; l.Count = l.It.Count;
-                SetSize(l, (l.CleanFailed ? "청소 실패 · " : "") + Found(l.Bytes, l.Count), l.CleanFailed ? AppInfo.Bad : ForeColor);
+                l.Ready = true;
+                SetSize(l, (l.CleanFailed ? "청소 실패 · " : "") + Found(l.It.Bytes, l.It.Count), l.CleanFailed ? AppInfo.Bad : ForeColor);
                 ShowTotal();
             }
             cts = null;
@@ -115,7 +115,7 @@ namespace WinTweak {
 
         async void DoClean() {
             var todo = lines.Where(l => l.Box.Checked).ToList();
-            long all = todo.Where(l => l.Ready).Sum(l => l.Bytes);
+            long all = todo.Where(l => l.Ready).Sum(l => l.It.Bytes);
             if (MessageBox.Show(this, string.Format("체크한 {0}개 항목({1})을 지웁니다.\n지운 파일은 되돌릴 수 없습니다. 계속할까요?",
                     todo.Count, Cleaner.Size(all)), "PC 청소", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
             cts = new CancellationTokenSource();
@@ -164,7 +164,7 @@ namespace WinTweak {
         // 체크한 항목 중 다 잰 것의 합계. [청소]는 일이 없고 체크가 있을 때만.
         void ShowTotal() {
             var sel = lines.Where(l => l.Box.Checked && l.Ready).ToList();
-            total.Text = string.Format("체크한 항목 합계: {0} · 파일 {1}개", Cleaner.Size(sel.Sum(l => l.Bytes)), sel.Sum(l => l.Count));
+            total.Text = string.Format("체크한 항목 합계: {0} · 파일 {1}개", Cleaner.Size(sel.Sum(l => l.It.Bytes)), sel.Sum(l => l.It.Count));
             btnClean.Enabled = cts == null && lines.Any(l => l.Box.Checked);
         }
 
