@@ -5,33 +5,26 @@ using Xunit;
 namespace WinTweak.Tests
 {
     // 시작 메뉴 바로 가기, 단축키 바로 가기, 바탕 화면 아이콘 켜고 끄기.
-    // ApplicationData(XDG_CONFIG_HOME)와 데이터 폴더를 임시 폴더로 돌렸다가 되돌린다.
-    public class StartMenuTests : IDisposable
+    // ApplicationData(XDG_CONFIG_HOME)를 테스트의 임시 폴더로 돌렸다가 되돌린다.
+    public class StartMenuTests : Scratch
     {
-        readonly string tmp = Path.Combine(Path.GetTempPath(), "lnk-" + Guid.NewGuid().ToString("N"));
         readonly string oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        readonly string oldData = Environment.GetEnvironmentVariable("IZ_DATA_DIR");
 
         public StartMenuTests()
         {
-            Directory.CreateDirectory(tmp);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(tmp, "config"));
-            Environment.SetEnvironmentVariable("IZ_DATA_DIR", Path.Combine(tmp, "data"));
-            Reg.ReloadOriginals();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
-            Environment.SetEnvironmentVariable("IZ_DATA_DIR", oldData);
-            Reg.ReloadOriginals();
-            Directory.Delete(tmp, true);
+            base.Dispose();
         }
 
         [Fact]
         public void RegisterThenUnregisterKeepsFolderOnlyWhileHotkeyLinkIsThere()
         {
-            Assert.StartsWith(tmp, StartMenu.LinkPath);
+            Assert.StartsWith(Dir, StartMenu.LinkPath);
             Assert.Null(StartMenu.RegisteredExe());
             StartMenu.Register();
             Assert.True(StartMenu.IsRegistered);
