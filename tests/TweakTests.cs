@@ -9,22 +9,6 @@ namespace WinTweak.Tests
     public class TweakTests : Scratch
     {
         const string Adv = @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced";
-        readonly List<(RegVal v, RegData d)> kept = new List<(RegVal, RegData)>();
-
-        // 프로그램 밖에서 값을 놓는다(null = 없앰). 테스트가 끝나면 그 전 값으로 돌린다.
-        void Put(RegVal v, object data)
-        {
-            if (!kept.Any(k => k.v.Id == v.Id)) kept.Add((v, Reg.Read(v)));
-            using (var b = RegistryKey.OpenBaseKey(v.Hive, v.View))
-            using (var k = b.CreateSubKey(v.Key))
-                if (data == null) k.DeleteValue(v.Name, false); else k.SetValue(v.Name, data, v.Kind);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            foreach (var (v, d) in kept) Put(v, d.Exists ? d.Data : null);
-        }
 
         static Tweak T(string id) { return Tweaks.All().First(t => t.Id == id); }
         static RegVal Val(string name) { return new RegVal { Key = Adv, Name = name }; }
