@@ -96,7 +96,7 @@ namespace WinTweak
             Reg.SetOn(Val, Build(l));
         }
 
-        // 매핑 제거 — 원본(백업)이 있으면 그 원본 값으로 복원, 없으면 기본(원본 키 살림)으로
+        // 매핑 제거 — 원본(백업)에 이 키의 다른 매핑이 있으면 그것으로, 없으면 기본(원본 키 살림)으로
         public static void Unmap(ushort key, ushort to)
         {
             var l = Parse(Now()).Where(x => x.key != key).ToList();
@@ -111,8 +111,9 @@ namespace WinTweak
                 Reg.SetOn(Val, Build(l));                       // 원본에 그 키 다른 매핑 없으면 키는 비워둠
                 return;
             }
-            // If the original held no rows or only this key's rows, the value is removed entirely.
-            if (o != null && o.Data.Exists && od.All(x => x.key == key)) { Reg.Delete(Val); return; }
+            // With no rows left, the value is removed entirely, even if the original also held
+            // other keys' rows (those were removed since).
+            if (o != null && o.Data.Exists) { Reg.Delete(Val); return; }
             if (o != null) Reg.Restore(o);                      // 원본 값으로
             else Reg.Delete(Val);
         }

@@ -63,6 +63,17 @@ namespace WinTweak.Tests
         }
 
         [Fact]
+        public void UnblockingTheLastKeyLeavesNoMapping()
+        {
+            // 원래 F1 막기와 Insert 끄기가 함께 있었다: Insert를 푼 뒤 F1을 풀면 둘 다 돌아오지 않는다
+            Put(KeyMap.Val, KeyMap.Build(new List<(ushort, ushort)> { (KeyMap.F1, KeyMap.Off), (KeyMap.Insert, KeyMap.Off) }));
+            Assert.True(Apply("kb_insert_off", false).Ok);
+            Assert.Equal("003B>0000", Keys());
+            Assert.True(Apply("kb_f1", false).Ok);
+            Assert.False(Reg.Read(KeyMap.Val).Exists);
+        }
+
+        [Fact]
         public void RestoreAllPutsBackChangedRows()
         {
             Put(Val("Hidden"), 2);
