@@ -47,13 +47,13 @@ namespace WinTweak {
                     Margin = new Padding(0, 3, 0, 3),
                 });
             }
-            // With 20 results this reads "… 외 6개". It goes in the text column so it lines up with
-            // the names.
+            // With 20 results this reads "… 외 6개". It goes in the text column of the row after the
+            // 14th so it lines up with the names.
             if (res.Count > 14)
                 box.Controls.Add(new Label {
                     Text = string.Format("… 외 {0}개", res.Count - 14), AutoSize = true,
                     ForeColor = AppInfo.Dim,
-                }, 1, box.RowCount);
+                }, 1, 14);
             Row(box, false);
 
             if (res.Any(r => r.Ok && r.Change.Restart) && !Engine.NoRestart)

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -23,6 +24,22 @@ namespace WinTweak.Tests
             var back = Settings.Load();
             Assert.Equal(new[] { -1270, 40, 900, 700 }, new[] { back.WinX, back.WinY, back.WinW, back.WinH });
             Assert.True(back.WinMax);
+        }
+
+        [Fact]
+        public void ResultOverflowLineFollowsTheLastRow()
+        {
+            var t = Tweaks.All().First(x => x.Id == "exp_hidden");
+            var res = Enumerable.Range(0, 15).Select(i => new ChangeResult { Change = new Change { Tweak = t, On = true }, Ok = true }).ToList();
+            using (var f = new ResultForm("적용 끝", res))
+            {
+                f.Show();
+                Label Find(Control c) { return c.Text == "… 외 1개" ? (Label)c : c.Controls.Cast<Control>().Select(Find).FirstOrDefault(l => l != null); }
+                var more = Find(f);
+                // 보이는 14줄 아래, 이름 칸에 놓인다
+                Assert.All(more.Parent.Controls.Cast<Control>().Where(c => c != more), c => Assert.True(c.Top < more.Top));
+                Assert.Equal(1, ((TableLayoutPanel)more.Parent).GetPositionFromControl(more).Column);
+            }
         }
 
         // 첫 읽기를 흉내 내는 창: 보인 뒤 잠시 기다렸다가 안쪽 판을 초록으로 칠한다
