@@ -710,15 +710,16 @@ namespace WinTweak
             }
         }
 
-        void Finish(string head, List<ChangeResult> res)
+        async void Finish(string head, List<ChangeResult> res)
         {
             lastFails.Clear();
             // Failures are kept for the error report, and replaced on every apply or restore.
             lastFails.AddRange(res.Where(r => !r.Ok).Select(r => r.Change.Key + ": " + r.Error));
 
-            // ReadAll is not awaited, so the re-read runs while the result dialog is open. Work
-            // has already cleared busy, so the read is not skipped.
-            ReadAll();  // 바뀐 상태를 다시 읽어 체크 화면에 보인다
+            // The re-read runs while the result dialog is open. Work has already cleared busy, so
+            // the read is not skipped. It is awaited only before the window closes for the
+            // elevated copy, since a close while busy is refused.
+            var read = ReadAll();  // 바뀐 상태를 다시 읽어 체크 화면에 보인다
 
             bool wantAdmin;
             using (var f = new ResultForm(head, res))
@@ -729,6 +730,7 @@ namespace WinTweak
             if (wantAdmin)
             {
                 // 관리자 권한이 필요해 실패한 줄만 관리자로 다시 켜서 적용한다
+                await read;
                 RunAsAdmin(res.Where(r => r.NeedsAdmin).Select(r => r.Change).ToList());
             }
         }
