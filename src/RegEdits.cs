@@ -65,7 +65,8 @@ namespace WinTweak
                 case RegistryValueKind.Binary: return "binary:" + BitConverter.ToString((byte[])Data).Replace("-", "");
                 case RegistryValueKind.ExpandString: return "expand:" + Convert.ToBase64String(Encoding.UTF8.GetBytes((string)Data));
                 case RegistryValueKind.MultiString:
-                    // Strings are joined with NUL before Base64, and Decode splits on NUL again.
+                    // Strings are joined with NUL before Base64, and Decode splits on NUL again (an
+                    // empty array gives empty text and comes back empty).
                     return "multi:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\0", (string[])Data)));
                 // String and every other kind land here. A null becomes an empty string and
                 // decodes back as String.
@@ -92,7 +93,7 @@ namespace WinTweak
                 case "expand": return new RegData { Exists = true, Kind = RegistryValueKind.ExpandString, Data = Encoding.UTF8.GetString(Convert.FromBase64String(v)) };
                 case "multi":
                     return new RegData { Exists = true, Kind = RegistryValueKind.MultiString,
-                        Data = Encoding.UTF8.GetString(Convert.FromBase64String(v)).Split('\0') };
+                        Data = v.Length == 0 ? new string[0] : Encoding.UTF8.GetString(Convert.FromBase64String(v)).Split('\0') };
                 default: return new RegData { Exists = true, Kind = RegistryValueKind.String, Data = Encoding.UTF8.GetString(Convert.FromBase64String(v)) };
             }
         }
