@@ -151,8 +151,8 @@ namespace WinTweak
                             sb.AppendLine("EXEOF\t" + Startup.ExeOf(val));
                             break;
                         case "dns":
-                            foreach (var a2 in DnsSwitch.Active())
-                                sb.AppendLine("DNS\t" + a2.Guid + "\t" + a2.Name + "\t" + string.Join(",", a2.Static));
+                            foreach (var adapter in DnsSwitch.Active())
+                                sb.AppendLine("DNS\t" + adapter.Guid + "\t" + adapter.Name + "\t" + string.Join(",", adapter.Static));
                             break;
                         case "desktop":
                         {
@@ -188,7 +188,7 @@ namespace WinTweak
                             // A missing or non-binary value reaches Parse as null. X4 pads each
                             // code to four hex digits, so 0x3A prints as "003A".
                             sb.AppendLine("KEYMAP\t" + string.Join(",", KeyMap.Parse(Reg.Read(KeyMap.Val).Data as byte[])
-                                .Select(x => string.Format("{0:X4}>{1:X4}", x.Item1, x.Item2))));
+                                .Select(x => string.Format("{0:X4}>{1:X4}", x.key, x.to))));
                             break;
                         // These four only collect options. The upload runs once after the loop, so
                         // argument order does not matter.
