@@ -529,8 +529,7 @@ namespace WinTweak
         void PaintRow(Tweak t)
         {
             var (box, pill) = rows[t];
-            bool a = box.Checked;
-            string p = t.Available ? PendingText(t, a) : null;
+            string p = t.Available ? PendingText(t, box.Checked) : null;
             box.ForeColor = p != null ? AppInfo.Accent : SystemColors.ControlText;
             pill.Visible = p != null;
             if (p != null) pill.Text = p;
@@ -575,20 +574,19 @@ namespace WinTweak
 
         List<Change> Pending()
         {
-            var list = new List<Change>();
+            var changes = new List<Change>();
             foreach (Tweak t in tweaks)
             {
                 if (!t.Available) continue;
                 bool want = rows[t].box.Checked;
-                if (want != IsOnNow(t)) list.Add(new Change { Tweak = t, On = want });
+                if (want != IsOnNow(t)) changes.Add(new Change { Tweak = t, On = want });
             }
-            // The field is qualified with this because a local named list shadows it.
-            foreach (ListViewItem li in this.list.Items)
+            foreach (ListViewItem li in list.Items)
             {
                 if (!(li?.Tag is StartupItem it)) continue;
-                if (li.Checked != it.Enabled) list.Add(new Change { Item = it, On = li.Checked });
+                if (li.Checked != it.Enabled) changes.Add(new Change { Item = it, On = li.Checked });
             }
-            return list;
+            return changes;
         }
 
         void UpdatePending()
@@ -853,7 +851,7 @@ namespace WinTweak
             UpdatePending();
             // Focus goes to Apply only when something is already pending, which can happen only
             // after an elevated restart.
-            ActiveControl = btnApply.Enabled ? (Control)btnApply : btnReload;
+            ActiveControl = btnApply.Enabled ? btnApply : btnReload;
 
             // This runs only after the first read, so isOn and the item states are known. The
             // checks taken from the file can then be compared with them as pending changes.
