@@ -79,9 +79,8 @@ namespace WinTweak {
                 // Any failure on an item that needs admin is reported as needing admin while the
                 // process is unelevated, whatever was actually thrown. This check uses the
                 // change's own NeedsAdmin flag.
-                var needsAdmin = c.NeedsAdmin && !Reg.IsAdmin;
-                result.NeedsAdmin = needsAdmin;
-                if (needsAdmin) result.Error = "관리자 권한이 필요합니다";
+                result.NeedsAdmin = c.NeedsAdmin && !Reg.IsAdmin;
+                if (result.NeedsAdmin) result.Error = "관리자 권한이 필요합니다";
                 else if (c.Tweak?.Id == "tb_widgets") result.Error = "이 PC에서는 막혀 있습니다. 설정 → 개인 설정 → 작업 표시줄에서 직접 꺼 주세요";
                 else if (ex is UnauthorizedAccessException || ex is System.Security.SecurityException) result.Error = "이 PC에서는 바꿀 수 없게 막혀 있습니다";
                 else result.Error = ex.Message;
@@ -117,10 +116,10 @@ namespace WinTweak {
                 var r = new ChangeResult { Change = c };
                 try {
                     if (c.Tweak != null) {
-                        if (c.Tweak.NeedsAdmin && !Reg.IsAdmin) throw new System.UnauthorizedAccessException("admin");
+                        if (c.Tweak.NeedsAdmin && !Reg.IsAdmin) throw new UnauthorizedAccessException("admin");
                         c.Tweak.Restore();
                     } else {
-                        if (c.Item.NeedsAdmin && !Reg.IsAdmin) throw new System.UnauthorizedAccessException("admin");
+                        if (c.Item.NeedsAdmin && !Reg.IsAdmin) throw new UnauthorizedAccessException("admin");
                         // When no original is recorded, nothing is written and the reread below
                         // decides the result.
                         var orig = Reg.OriginalOf(c.Item.Approved);
@@ -144,11 +143,10 @@ namespace WinTweak {
 
         public static void Notify() {
             try {
-                IntPtr _;
                 // Broadcasts WM_SETTINGCHANGE (0x001A) to all top-level windows (0xFFFF) with
                 // SMTO_ABORTIFHUNG, so a hung window costs at most 1000 ms per message.
-                SendMessageTimeout((IntPtr)0xFFFF, (uint)0x001A, IntPtr.Zero, "TraySettings", 0x0002, 1000, out _);
-                SendMessageTimeout((IntPtr)0xFFFF, (uint)0x001A, IntPtr.Zero, "ImmersiveColorSet", 0x0002, 1000, out _);
+                SendMessageTimeout((IntPtr)0xFFFF, 0x001A, IntPtr.Zero, "TraySettings", 0x0002, 1000, out _);
+                SendMessageTimeout((IntPtr)0xFFFF, 0x001A, IntPtr.Zero, "ImmersiveColorSet", 0x0002, 1000, out _);
                 SHChangeNotify(0x08000000 /*SHCNE_ASSOCCHANGED*/, 0, IntPtr.Zero, IntPtr.Zero);
             } catch { }
         }
