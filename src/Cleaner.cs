@@ -56,31 +56,31 @@ namespace WinTweak {
 
         // ---- 항목 목록 --------------------------------------------------
         public static List<CleanItem> Items() {
-            var L = new List<CleanItem>();
+            var items = new List<CleanItem>();
 
             // 1) 임시 파일
-            var t = new CleanItem { Id = "temp", Name = "윈도우 임시 파일", Desc = "프로그램이 쓰고 남긴 임시 파일(하루 지난 것만)", MinAgeHours = 24 };
-            t.Dirs.Add(Temp);
+            var temp = new CleanItem { Id = "temp", Name = "윈도우 임시 파일", Desc = "프로그램이 쓰고 남긴 임시 파일(하루 지난 것만)", MinAgeHours = 24 };
+            temp.Dirs.Add(Temp);
             // Windows\Temp is added only with admin rights, and never in test mode.
-            if (!Test && Reg.IsAdmin) t.Dirs.Add(Path.Combine(WinDir, "Temp"));
-            L.Add(t);
+            if (!Test && Reg.IsAdmin) temp.Dirs.Add(Path.Combine(WinDir, "Temp"));
+            items.Add(temp);
 
             // 2) 브라우저 캐시
-            var bc = new CleanItem { Id = "browser", Name = "브라우저 캐시(크롬·엣지·웨일)", Desc = "웹 페이지를 빨리 열려고 받아 둔 사본. 지워도 로그인은 그대로" };
-            var bk = new CleanItem { Id = "cookie", Name = "브라우저 쿠키·방문 기록", Desc = "다시 로그인해야 합니다. 저장된 비밀번호는 그대로", Default = false };
+            var cache = new CleanItem { Id = "browser", Name = "브라우저 캐시(크롬·엣지·웨일)", Desc = "웹 페이지를 빨리 열려고 받아 둔 사본. 지워도 로그인은 그대로" };
+            var cookies = new CleanItem { Id = "cookie", Name = "브라우저 쿠키·방문 기록", Desc = "다시 로그인해야 합니다. 저장된 비밀번호는 그대로", Default = false };
             foreach (var b in Browsers) {
                 var root = Path.Combine(Local, b.dataDir);
                 // 사용자 데이터 폴더 바로 아래의 셰이더 캐시
-                foreach (string a in new[]{"ShaderCache","GrShaderCache"}) bc.Dirs.Add(Path.Combine(root, a));
+                foreach (string a in new[]{"ShaderCache","GrShaderCache"}) cache.Dirs.Add(Path.Combine(root, a));
                 foreach (string prof in Profiles(root)) {
-                    foreach (string a in new[]{"Cache","Code Cache","GPUCache"}) bc.Dirs.Add(Path.Combine(prof, a));
+                    foreach (string a in new[]{"Cache","Code Cache","GPUCache"}) cache.Dirs.Add(Path.Combine(prof, a));
                     // Both the Network subfolder and the profile root are listed. Whichever path
                     // does not exist is skipped.
                     foreach (string a in new[]{@"Network\Cookies", @"Network\Cookies-journal", "Cookies", "Cookies-journal", "History", "History-journal"})
-                        bk.Files.Add(Path.Combine(prof, a));
+                        cookies.Files.Add(Path.Combine(prof, a));
                 }
             }
-            L.Add(bc); L.Add(bk);
+            items.Add(cache); items.Add(cookies);
 
             // 3) 오류 보고서·덤프 — 사용자 폴더(로그인한 사람 것), 관리자면 전체 폴더도
             var wer = new CleanItem { Id = "wer", Name = "오류 보고서·충돌 기록", Desc = "프로그램이 멈췄을 때 윈도우가 남긴 보고서" };
@@ -91,26 +91,26 @@ namespace WinTweak {
                 wer.Dirs.Add(Path.Combine(ProgData, @"Microsoft\Windows\WER\ReportArchive"));
                 wer.Dirs.Add(Path.Combine(ProgData, @"Microsoft\Windows\WER\ReportQueue"));
             }
-            L.Add(wer);
+            items.Add(wer);
 
             // 4) 윈도우 로그 — 관리자 전용
-            var lg = new CleanItem { Id = "logs", Name = "윈도우 로그", Desc = "윈도우가 남긴 기록 파일(일주일 지난 것만)", NeedsAdmin = true, MinAgeHours = 168 };
+            var logs = new CleanItem { Id = "logs", Name = "윈도우 로그", Desc = "윈도우가 남긴 기록 파일(일주일 지난 것만)", NeedsAdmin = true, MinAgeHours = 168 };
             // In test mode this item has no paths, so it always scans to 0.
             if (!Test) {
-                lg.Masks.Add((Path.Combine(WinDir, @"Logs\CBS"), "*.log"));
-                lg.Masks.Add((Path.Combine(WinDir, @"Logs\DISM"), "*.log"));
-                lg.Masks.Add((Path.Combine(WinDir, @"Logs\WindowsUpdate"), "*.etl"));
+                logs.Masks.Add((Path.Combine(WinDir, @"Logs\CBS"), "*.log"));
+                logs.Masks.Add((Path.Combine(WinDir, @"Logs\DISM"), "*.log"));
+                logs.Masks.Add((Path.Combine(WinDir, @"Logs\WindowsUpdate"), "*.etl"));
             }
-            L.Add(lg);
+            items.Add(logs);
 
             // 5) 썸네일 캐시
-            var th = new CleanItem { Id = "thumbs", Name = "사진 미리 보기(썸네일) 캐시", Desc = "탐색기가 다시 만듭니다. 쓰고 있는 파일은 남을 수 있음" };
-            th.Masks.Add((Path.Combine(Local, @"Microsoft\Windows\Explorer"), "thumbcache_*.db"));
-            L.Add(th);
+            var thumbs = new CleanItem { Id = "thumbs", Name = "사진 미리 보기(썸네일) 캐시", Desc = "탐색기가 다시 만듭니다. 쓰고 있는 파일은 남을 수 있음" };
+            thumbs.Masks.Add((Path.Combine(Local, @"Microsoft\Windows\Explorer"), "thumbcache_*.db"));
+            items.Add(thumbs);
 
             // 6) 휴지통
-            L.Add(new CleanItem { Id = "recycle", Name = "휴지통 비우기", Desc = "휴지통에 버린 파일을 모두 지웁니다", Recycle = true });
-            return L;
+            items.Add(new CleanItem { Id = "recycle", Name = "휴지통 비우기", Desc = "휴지통에 버린 파일을 모두 지웁니다", Recycle = true });
+            return items;
         }
 
         // 관리자가 아니면 관리자 항목은 "못 함"
