@@ -100,12 +100,12 @@ namespace WinTweak {
             var all = Tweaks.All();
             // Every id used here must exist in Tweaks.All, or First throws.
             Change C(string id, bool on) { return new Change { Tweak = all.First(x => x.Id == id), On = on }; }
-            var ok = new StartupItem { Name = "Adobe 업데이트", Where = "모든 사용자" };
+            var item = new StartupItem { Name = "Adobe 업데이트", Where = "모든 사용자" };
             var res = new List<ChangeResult> {
                 new ChangeResult { Change = C("exp_hidden", true), Ok = true },
                 new ChangeResult { Change = C("tb_widgets", false), Ok = true },
                 new ChangeResult { Change = C("ad_tips", true), Ok = true },
-                new ChangeResult { Change = new Change { Item = ok, On = false },
+                new ChangeResult { Change = new Change { Item = item, On = false },
                     Ok = false, NeedsAdmin = true, Error = "관리자 권한이 필요합니다" },
             };
             return new ResultForm("적용 끝", res);
