@@ -80,7 +80,7 @@ namespace WinTweak
                 if (s.WinMax) WindowState = FormWindowState.Maximized;
             }
             // 배율만큼 목록 열 너비를 키운다
-            float k = Ui.K(this);
+            float k = Ui.DpiScale(this);
             if (k != 1f)
             {
                 foreach (ColumnHeader c in list.Columns) c.Width = (int)(c.Width * k);
@@ -378,7 +378,7 @@ namespace WinTweak
             int w = list.Columns[0].Width + list.Columns[1].Width + list.Columns[2].Width + list.Columns[3].Width;
             // The status column gets the rest of the width, but never less than 140 px scaled.
             // With columns of 40+240+160+140 = 580 and a client width of 900, it gets 318.
-            list.Columns[4].Width = Math.Max((int)(140f * Ui.K(this)), list.ClientSize.Width - w - 2);
+            list.Columns[4].Width = Math.Max((int)(140f * Ui.DpiScale(this)), list.ClientSize.Width - w - 2);
         }
 
         // 창이 화면보다 크면 제목 줄·아래 줄이 화면 밖에 놓이니 화면에 들어가게 줄인다

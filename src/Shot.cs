@@ -15,7 +15,7 @@ namespace WinTweak {
         /// <summary>사진 모드일 때만: 창을 설계 크기로 두고, 보인 뒤 첫 읽기가 끝나면 찍고 닫습니다.</summary>
         public static void Attach(Form f, Size design) {
             if (!On) return;
-            float k = Ui.K(f);
+            float k = Ui.DpiScale(f);
             f.WindowState = FormWindowState.Normal;
             f.StartPosition = FormStartPosition.CenterScreen;
             f.ClientSize = new Size((int)(design.Width * k), (int)(design.Height * k));
