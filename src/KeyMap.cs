@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Principal;
-using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace WinTweak

@@ -1,7 +1,4 @@
 using System;
-using System.Linq;
-using System.Management;
-using System.Security.Principal;
 using System.Text;
 using Microsoft.Win32;
 
